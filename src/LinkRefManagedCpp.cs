@@ -161,7 +161,7 @@ namespace LinkRefIEHelper {
                 }
                 else
                 { //allocated buffer
-                    pc = (char*)(*((int*)((byte*)pLinkInfo+4)));
+                    pc = *((char**)((byte*)pLinkInfo+4));
                 }
 
                 retString = new string((char*) pc);
@@ -334,6 +334,17 @@ namespace LinkRefIEHelper {
             ctrl = m_pArrayCallbackObjects[nUserData] as LinkRefManagedCpp;
             ctrl.OnProgressStep(nCurrent, nMax);
         }
+
+        /// <summary>
+        /// Collects the items of a page and its frames, raising AddItemEvent
+        /// for each item added and ProgressStepEvent for each tag read
+        /// </summary>
+        /// <param name="astrDocuments">the HTML of the page, then of its frames</param>
+        /// <returns>the number of items</returns>
+        public unsafe int CollectLinks(string[] astrDocuments)
+        {
+            return Module1.CollectLinks(m_pLinkRefCpp, astrDocuments);
+        }
     #endregion "public methods"
         
     
@@ -343,6 +354,11 @@ namespace LinkRefIEHelper {
         public partial class AddItemEventArgs : System.EventArgs
         {
         private int m_nItemIndex;
+
+            public AddItemEventArgs(int nItem)
+            {
+                m_nItemIndex = nItem;
+            }
 
             public int ItemIndex
             {
@@ -364,6 +380,12 @@ namespace LinkRefIEHelper {
         {
         private int m_nValue;
         private int m_nValueMax;
+
+            public ProgressStepEventArgs(int nCurrent, int nMax)
+            {
+                m_nValue = nCurrent;
+                m_nValueMax = nMax;
+            }
 
             public int Value
             {
@@ -409,6 +431,18 @@ namespace LinkRefIEHelper {
         {
             m_nCallbacksCounter = 0;
             m_pArrayCallbackObjects = new System.Collections.ArrayList(20);
+        }
+
+        /// <summary>
+        /// Constructor, registers this object for the callbacks and creates the collector
+        /// </summary>
+        public unsafe LinkRefManagedCpp()
+        {
+            m_pArrayCallbackObjects.Add(this);
+            m_nAddItemUserData = m_nCallbacksCounter;
+            m_nProgressStepUserData = m_nCallbacksCounter;
+            m_nCallbacksCounter++;
+            m_pLinkRefCpp = Module1.NewLinkRefCpp(m_nAddItemUserData, m_nProgressStepUserData);
         }
 
     #endregion "Construct / Destruct"

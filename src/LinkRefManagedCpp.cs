@@ -120,8 +120,8 @@ namespace LinkRefIEHelper {
             
             if (pLinkInfo != null)
             {
-                pInfo = new ManagedLinkInfo((LinkKind) (*((int*)((byte*)pLinkInfo+28))), *((int*)((byte*)pLinkInfo+32)),
-                                            *((int*)((byte*)pLinkInfo+36)), *((int*)((byte*)pLinkInfo+40)));
+                pInfo = new ManagedLinkInfo((LinkKind)pLinkInfo->m_nKind, pLinkInfo->m_nDocIndex,
+                                            pLinkInfo->m_nMainIndex, pLinkInfo->m_nSubIndex);
             }
 
             return pInfo;
@@ -137,8 +137,8 @@ namespace LinkRefIEHelper {
             
             if (pLinkInfo != null)
             {
-                pInfo = new ManagedLinkInfo((LinkKind) (*((int*)((byte*)pLinkInfo+28))), *((int*)((byte*)pLinkInfo+32)),
-                                            *((int*)((byte*)pLinkInfo+36)), *((int*)((byte*)pLinkInfo+40)));
+                pInfo = new ManagedLinkInfo((LinkKind)pLinkInfo->m_nKind, pLinkInfo->m_nDocIndex,
+                                            pLinkInfo->m_nMainIndex, pLinkInfo->m_nSubIndex);
             }
 
             return pInfo;
@@ -154,17 +154,17 @@ namespace LinkRefIEHelper {
             
             if (pLinkInfo != null)
             {
-                void* pc;
-                if (8 > (uint)(*((int*)((byte*)pLinkInfo+24))))
+                char* pc;
+                if (8 > (uint)pLinkInfo->m_nCapacity)
                 { //short string, stored inline
-                    pc = (byte*)pLinkInfo + 4;
+                    pc = pLinkInfo->m_achText;
                 }
                 else
                 { //allocated buffer
-                    pc = *((char**)((byte*)pLinkInfo+4));
+                    pc = pLinkInfo->m_pchText;
                 }
 
-                retString = new string((char*) pc);
+                retString = new string(pc);
             }
 
             return retString;

@@ -67,7 +67,7 @@ internal partial class Module1
     /// <summary>
     /// The n-th item of the list, ordered by kind; null when out of range
     /// </summary>
-    unsafe public static LinkInfo* eg(LinkRefCpp* pLinkRefCpp, int nItem)
+    unsafe public static LinkInfo* GetLinkInfo(LinkRefCpp* pLinkRefCpp, int nItem)
     {
         return (nItem < 0 || nItem >= pLinkRefCpp->m_nCount) ? null : pLinkRefCpp->m_ppSorted[nItem];
     }
@@ -75,7 +75,7 @@ internal partial class Module1
     /// <summary>
     /// The n-th item in the order found; null when out of range
     /// </summary>
-    unsafe public static LinkInfo* ei(LinkRefCpp* pLinkRefCpp, int nItem)
+    unsafe public static LinkInfo* GetLinkInfoEx(LinkRefCpp* pLinkRefCpp, int nItem)
     {
         return (nItem < 0 || nItem >= pLinkRefCpp->m_nCount) ? null : pLinkRefCpp->m_ppFound[nItem];
     }

@@ -116,7 +116,7 @@ namespace LinkRefIEHelper {
         ManagedLinkInfo pInfo = null;
 
             pInfo = null;
-            pLinkInfo = Module1.eg(m_pLinkRefCpp, nItem);
+            pLinkInfo = Module1.GetLinkInfo(m_pLinkRefCpp, nItem);
             
             if (pLinkInfo != null)
             {
@@ -133,7 +133,7 @@ namespace LinkRefIEHelper {
         ManagedLinkInfo pInfo = null;
 
             pInfo = null;
-            pLinkInfo = Module1.ei(m_pLinkRefCpp, nItem);
+            pLinkInfo = Module1.GetLinkInfoEx(m_pLinkRefCpp, nItem);
             
             if (pLinkInfo != null)
             {
@@ -150,7 +150,7 @@ namespace LinkRefIEHelper {
         string retString = null;
 
             retString = null;
-            pLinkInfo = Module1.eg(m_pLinkRefCpp, nIndex);
+            pLinkInfo = Module1.GetLinkInfo(m_pLinkRefCpp, nIndex);
             
             if (pLinkInfo != null)
             {

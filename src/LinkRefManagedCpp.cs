@@ -30,9 +30,9 @@ namespace LinkRefIEHelper {
     public class ManagedLinkInfo
     {
         private LinkKind m_linkKind;
-        private int m_nMainIndex1;
-        private int m_nSubIndex1;
-        private int m_nDocIndex1;
+        private int m_nMainIndex;
+        private int m_nSubIndex;
+        private int m_nDocIndex;
 
         public ManagedLinkInfo(LinkKind kind, int nDoc, int nMainIndex)
         {
@@ -49,9 +49,9 @@ namespace LinkRefIEHelper {
                             int nMainIndex, int nSubIndex)
         {
             m_linkKind = kind;
-            m_nDocIndex1 = nDoc;
-            m_nMainIndex1 = nMainIndex;
-            m_nSubIndex1 = nSubIndex;
+            m_nDocIndex = nDoc;
+            m_nMainIndex = nMainIndex;
+            m_nSubIndex = nSubIndex;
         }
 
         public LinkKind LinkKind
@@ -61,17 +61,17 @@ namespace LinkRefIEHelper {
 
         public int DocIndex
         {
-            get { return m_nDocIndex1; }
+            get { return m_nDocIndex; }
         }
 
         public int MainIndex
         {
-            get { return m_nMainIndex1; }
+            get { return m_nMainIndex; }
         }
 
         public int SubIndex
         {
-            get { return m_nSubIndex1; }
+            get { return m_nSubIndex; }
         }
         
     }

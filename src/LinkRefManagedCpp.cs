@@ -115,7 +115,6 @@ namespace LinkRefIEHelper {
         LinkInfo* pLinkInfo;
         ManagedLinkInfo pInfo = null;
 
-            pInfo = null;
             pLinkInfo = Module1.GetLinkInfo(m_pLinkRefCpp, nItem);
             
             if (pLinkInfo != null)
@@ -132,7 +131,6 @@ namespace LinkRefIEHelper {
         LinkInfo* pLinkInfo;
         ManagedLinkInfo pInfo = null;
 
-            pInfo = null;
             pLinkInfo = Module1.GetLinkInfoEx(m_pLinkRefCpp, nItem);
             
             if (pLinkInfo != null)
@@ -149,7 +147,6 @@ namespace LinkRefIEHelper {
         LinkInfo* pLinkInfo;
         string retString = null;
 
-            retString = null;
             pLinkInfo = Module1.GetLinkInfo(m_pLinkRefCpp, nIndex);
             
             if (pLinkInfo != null)
@@ -200,8 +197,8 @@ namespace LinkRefIEHelper {
 	    [MethodImpl(MethodImplOptions.Synchronized)]
         protected void raise_AddItemEvent(object sender, LinkRefManagedCpp.AddItemEventArgs args)
         {
-            if (!(m_addItemEventHandler == null)) {
-                ((LinkRefManagedCpp.AddItemEventHandler)(m_addItemEventHandler)).Invoke(sender, args);
+            if (m_addItemEventHandler != null) {
+                m_addItemEventHandler.Invoke(sender, args);
             }
         }
     #endregion "AddItemEvent"
@@ -231,8 +228,8 @@ namespace LinkRefIEHelper {
 	    [MethodImpl(MethodImplOptions.Synchronized)]
         protected void raise_ProgressStepEvent(object sender, LinkRefManagedCpp.ProgressStepEventArgs args)
         {
-            if (!(m_progressStepEventHandler == null)) {
-                ((LinkRefManagedCpp.ProgressStepEventHandler)(m_progressStepEventHandler)).Invoke(sender, args);
+            if (m_progressStepEventHandler != null) {
+                m_progressStepEventHandler.Invoke(sender, args);
             }
         }
     #endregion "ProgressStepEvent"
@@ -245,10 +242,7 @@ namespace LinkRefIEHelper {
         /// <param name="nItem"></param>
         private void OnItemAdded(int nItem)
         {
-        LinkRefManagedCpp.AddItemEventArgs args = null;
-
-            args = new LinkRefManagedCpp.AddItemEventArgs(nItem);
-            this.raise_AddItemEvent(this, args);
+            this.raise_AddItemEvent(this, new LinkRefManagedCpp.AddItemEventArgs(nItem));
         }
 
         /// <summary>
@@ -258,10 +252,7 @@ namespace LinkRefIEHelper {
         /// <param name="nMax"></param>
         private void OnProgressStep(int nCurrent, int nMax)
         {
-        LinkRefManagedCpp.ProgressStepEventArgs args = null;
-
-            args = new LinkRefManagedCpp.ProgressStepEventArgs(nCurrent, nMax);
-            this.raise_ProgressStepEvent(this, args);
+            this.raise_ProgressStepEvent(this, new LinkRefManagedCpp.ProgressStepEventArgs(nCurrent, nMax));
         }
 
         /// <summary>
@@ -277,18 +268,17 @@ namespace LinkRefIEHelper {
         ParameterInfo		parameter	= null;
         Byte[]				aSignature		= null;
         int					numArgs		= 0;
-        System.Runtime.InteropServices.CallingConvention callingconvention;
         IntPtr retVal = IntPtr.Zero;	
 
             signature = System.Reflection.Emit.SignatureHelper.GetMethodSigHelper(null,
-                callingconvention = System.Runtime.InteropServices.CallingConvention.StdCall,
+                System.Runtime.InteropServices.CallingConvention.StdCall,
                                                         pDelegate.Method.ReturnType);
             parameters = pDelegate.Method.GetParameters();
             numArgs = parameters.Length;
 
             for (int i = 0; i < numArgs; i++)
             {
-                parameter = parameters[i] as ParameterInfo;
+                parameter = parameters[i];
                 signature.AddArgument(parameter.ParameterType);			
             }
             aSignature = signature.GetSignature();
@@ -296,21 +286,16 @@ namespace LinkRefIEHelper {
             
             IntPtr ptr = Marshal.AllocCoTaskMem(numArgs);
 
-            IntPtr tmp = ptr;
-            IntPtr ret = IntPtr.Zero;
-
             for (int i = 0; i < numArgs; i++) 
             {
-                Marshal.WriteByte(tmp, i, aSignature[i]);
+                Marshal.WriteByte(ptr, i, aSignature[i]);
             }
 
             // get a thunk from the runtime
 
-            ret = Marshal.GetUnmanagedThunkForManagedMethodPtr
+            retVal = Marshal.GetUnmanagedThunkForManagedMethodPtr
                                 (pDelegate.Method.MethodHandle.GetFunctionPointer(),
                                  ptr, numArgs);
-
-            retVal = ret;
 
             return retVal;
             

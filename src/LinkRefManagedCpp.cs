@@ -108,7 +108,7 @@ namespace LinkRefIEHelper {
 
     #endregion "Members"
 
-    #region "Construct / Destruct" 
+    #region "Properties" 
 
         public unsafe ManagedLinkInfo GetLinkInfo(int nItem)
         {
